@@ -334,7 +334,7 @@ public class PaneMessage : UserControl
         Ui(delegate
         {
             foreach (MsgView m in messages)
-                if (m.Mine && m.Name == peer) m.Read = true;
+                if (m.Mine && channel == "p2p" && peerName == peer) m.Read = true;
             RenderAll();
         });
     }

@@ -16,10 +16,12 @@ public class PagesTests
         using (new StandIn())
         {
             StandIn.Api(StandIn.Li, "/events?since=0&client=android&os=Android%2014");
-            using (MainForm f = UiHelp.Open("在线"))
+            using (MainForm f = StandIn.Client())
             {
+                UiHelp.Click(f, "在线");
                 ListView lv = UiHelp.One<ListView>(UiHelp.One<PaneOnline>(f));
                 Assert.Equal(new[] { "李四", "软件工程", "女", "android", "Android 14" }, Row(lv.Items.Cast<ListViewItem>().Single(i => i.Text == "李四")));
+                Assert.Equal("pc", lv.Items.Cast<ListViewItem>().Single(i => i.Text == "张三").SubItems[3].Text);
                 Assert.DoesNotContain(lv.Items.Cast<ListViewItem>(), i => i.Text == "王五");
             }
         }

@@ -33,6 +33,14 @@ sealed class StandIn : IDisposable
         return port;
     }
 
+    /// <summary>Opens the client and waits until the server has seen its first /events poll.</summary>
+    public static MainForm Client(string page = "消息")
+    {
+        MainForm f = UiHelp.Open(page);
+        UiHelp.Pump(() => Api(Li, "/online").Contains("\"pc\""));
+        return f;
+    }
+
     /// <summary>Another student's call, straight to the server (GET without a body).</summary>
     public static string Api(string token, string path, string json = null)
     {

@@ -72,6 +72,11 @@ static class UiHelp
         return f => All<Button>(f).First(b => b.Text == text).PerformClick();
     }
 
+    public static Action<Form> PickFile(string path)
+    {
+        return f => { All<ComboBox>(f).First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; Press("Open")(f); };
+    }
+
     public static object Call(object o, string method, params object[] args)
     {
         return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);

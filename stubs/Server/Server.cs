@@ -42,7 +42,7 @@ public class Server
     // name -> "client\nos" -> last poll of /events
     readonly Dictionary<string, Dictionary<string, DateTime>> presence = new Dictionary<string, Dictionary<string, DateTime>>();
     readonly Dictionary<string, List<Dictionary<string, object>>> courses = new Dictionary<string, List<Dictionary<string, object>>>();
-    long seq, nextId;
+    long seq = 1, nextId;   // stream positions start at 1: since=0 always means a first poll
 
     static void Main(string[] args)
     {
