@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -119,6 +120,7 @@ public class Server
         string my = Common.GetStr(me, "name");
         if (path == "/events") return Events(my, q);
         if (path == "/live/file") return LiveFile(ctx, q["file"] ?? "");
+        if (path == "/tt/upload") return TtUpload(my, b);
         lock (gate)
         {
             switch (ctx.Request.HttpMethod + " " + path)
@@ -297,6 +299,88 @@ public class Server
         c.Remove("day");
         if (int.TryParse(Common.GetStr(b, "day"), out day) && day >= 1 && day <= 7) c["day"] = day;
         foreach (string k in new[] { "period", "start", "end", "title", "place", "teacher" }) c[k] = Common.GetStr(b, k).Trim();
+        return c;
+    }
+
+    // -------- 课表识别：tesseract 读图，含星期或时间段的行成为一门课 --------
+    static readonly Regex Weekday = new Regex("周([一二三四五六日天])");
+    static readonly Regex Period = new Regex(@"第\s*(\d+)\s*[-–—~一至]\s*(\d+)\s*节");
+    static readonly Regex Times = new Regex(@"(\d{1,2})\s*[:：]\s*(\d{2})\s*[-–—~一至]\s*(\d{1,2})\s*[:：]\s*(\d{2})");
+    static readonly Regex CjkGap = new Regex(@"(?<=[\u4e00-\u9fff])\s+(?=[\u4e00-\u9fff])");
+
+    object TtUpload(string my, Dictionary<string, object> b)
+    {
+        List<Dictionary<string, object>> found = new List<Dictionary<string, object>>();
+        string error = "";
+        try
+        {
+            foreach (object img in Common.GetArr(b, "images"))
+                foreach (string line in Ocr(Common.Str(img)).Split('\n'))
+                {
+                    Dictionary<string, object> c = ParseCourse(line);
+                    if (c != null) found.Add(c);
+                }
+        }
+        catch (Exception ex) { error = ex.Message; found = null; }
+        lock (gate)
+        {
+            List<Dictionary<string, object>> mine = Courses(my);
+            if (found != null)
+            {
+                if (Common.GetStr(b, "append") != "True") mine.Clear();
+                foreach (Dictionary<string, object> c in found) { c["id"] = "c" + ++nextId; c["muted"] = false; mine.Add(c); }
+            }
+            return Obj("courses", mine, "error", error);
+        }
+    }
+
+    /// <summary>The text tesseract reads from one data URL image, the page taken as one block.</summary>
+    static string Ocr(string dataUrl)
+    {
+        Match m = DataUrl.Match(dataUrl);
+        if (!m.Success) throw new Exception("不是 data URL");
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "." + m.Groups[2].Value);
+        File.WriteAllBytes(file, Convert.FromBase64String(m.Groups[3].Value));
+        try
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("tesseract", "\"" + file + "\" stdout -l chi_sim+eng --psm 6")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
+            Process p;
+            try { p = Process.Start(psi); }
+            catch (Exception ex) { throw new Exception("tesseract 不可用：" + ex.Message); }
+            using (p)
+            {
+                string err = "";
+                p.ErrorDataReceived += delegate(object o, DataReceivedEventArgs e) { if (e.Data != null) err += e.Data + " "; };
+                p.BeginErrorReadLine();
+                string text = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new Exception("tesseract 识别失败：" + err.Trim());
+                return text;
+            }
+        }
+        finally { File.Delete(file); }
+    }
+
+    /// <summary>
+    /// A line with a weekday or an HH:MM-HH:MM range is a course: day, period, start and end, then
+    /// the remaining words in order title, place, teacher.
+    /// </summary>
+    static Dictionary<string, object> ParseCourse(string line)
+    {
+        line = CjkGap.Replace(line, "");
+        Match d = Weekday.Match(line), p = Period.Match(line), t = Times.Match(line);
+        if (!d.Success && !t.Success) return null;
+        Dictionary<string, object> c = new Dictionary<string, object>();
+        if (d.Success) c["day"] = Math.Min(6, "一二三四五六日天".IndexOf(d.Groups[1].Value[0])) + 1;
+        c["period"] = p.Success ? "第" + p.Groups[1].Value + "-" + p.Groups[2].Value + "节" : "";
+        c["start"] = t.Success ? t.Groups[1].Value.PadLeft(2, '0') + ":" + t.Groups[2].Value : "";
+        c["end"] = t.Success ? t.Groups[3].Value.PadLeft(2, '0') + ":" + t.Groups[4].Value : "";
+        foreach (Match m in new[] { d, p, t }) if (m.Success) line = line.Replace(m.Value, " ");
+        string[] w = line.Split(new[] { ' ', '\t', '|' }, StringSplitOptions.RemoveEmptyEntries);
+        c["title"] = w.Length > 0 ? w[0] : "";
+        c["place"] = w.Length > 1 ? w[1] : "";
+        c["teacher"] = w.Length > 2 ? string.Join(" ", w, 2, w.Length - 2) : "";
         return c;
     }
 
