@@ -135,6 +135,7 @@ public class FrpcHost {
     }
 
     public void Stop() {
+        Process old;
         lock (_lock) {
             // A reused external instance is only forgotten here, never stopped.
             if (_external) { _external = false; return; }
@@ -146,10 +147,12 @@ public class FrpcHost {
                     try { _proc.CloseMainWindow(); } catch { }
                     if (!_proc.WaitForExit(1500)) { try { _proc.Kill(); } catch { } }
                 }
-                _proc.Dispose();
             } catch { }
+            old = _proc;
             _proc = null;
         }
+        // Disposed outside _lock: Dispose waits for a running exit handler, which waits for _lock.
+        try { old.Dispose(); } catch { }
     }
 
     /// <summary>
@@ -293,6 +296,7 @@ public class LlamaServerHost {
     }
 
     public void Stop() {
+        Process old;
         lock (_lock) {
             if (_external) { _external = false; return; }
             if (_proc == null) return;
@@ -301,10 +305,12 @@ public class LlamaServerHost {
                     try { _proc.CloseMainWindow(); } catch { }
                     if (!_proc.WaitForExit(1500)) { try { _proc.Kill(); } catch { } }
                 }
-                _proc.Dispose();
             } catch { }
+            old = _proc;
             _proc = null;
         }
+        // Disposed outside _lock: Dispose waits for a running exit handler, which waits for _lock.
+        try { old.Dispose(); } catch { }
     }
 
     private void OnExited(object sender, EventArgs e) {
