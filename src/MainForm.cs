@@ -44,6 +44,14 @@ public class MainForm : Form
         AddPage("在线", delegate { return new PaneOnline(); });
         AddPage("直播回放", delegate { return new PaneLive(); });
         if (Common.IsAdmin) AddPage("模型配置", delegate { return new PaneModelConfig(); });
+        if (Common.IsAdmin) AddPage("服务", delegate { return new PaneServices(); });
+        // 程序结束时停掉本机托管的服务。
+        FormClosed += delegate
+        {
+            FrpcHost.Instance.Shutdown();
+            LlamaServerHost.Instance.Shutdown();
+            LmGateway.Instance.Stop();
+        };
         // 会话列表与事件循环要在窗口句柄建好后才能把结果投回界面。
         Load += delegate
         {

@@ -13,6 +13,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
+using static StubHttp;
 
 public class Server
 {
@@ -87,26 +88,6 @@ public class Server
         catch (Refused r) { code = r.Code; answer = Obj("error", r.Message); }
         catch (Exception ex) { code = 500; answer = Obj("error", ex.Message); }
         Send(ctx, code, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(Json.Serialize(answer)));
-    }
-
-    static void Send(HttpListenerContext ctx, int code, string type, byte[] b)
-    {
-        try
-        {
-            ctx.Response.StatusCode = code;
-            ctx.Response.ContentType = type;
-            ctx.Response.ContentLength64 = b.Length;
-            ctx.Response.OutputStream.Write(b, 0, b.Length);
-            ctx.Response.Close();
-        }
-        catch { }
-    }
-
-    static Dictionary<string, object> Obj(params object[] kv)
-    {
-        Dictionary<string, object> d = new Dictionary<string, object>();
-        for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-        return d;
     }
 
     static long Now() { return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
