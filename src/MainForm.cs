@@ -43,8 +43,11 @@ public class MainForm : Form
         AddPage("课表", delegate { PaneTt tt = new PaneTt(); tt.LoadMine(); return tt; });
         AddPage("在线", delegate { return new PaneOnline(); });
         AddPage("直播回放", delegate { return new PaneLive(); });
-        if (Common.IsAdmin) AddPage("模型配置", delegate { return new PaneModelConfig(); });
-        if (Common.IsAdmin) AddPage("服务", delegate { return new PaneServices(); });
+        if (Common.IsAdmin)
+        {
+            AddPage("模型配置", delegate { return new PaneModelConfig(); });
+            AddPage("服务", delegate { return new PaneServices(); });
+        }
         // 程序结束时停掉本机托管的服务。
         FormClosed += delegate
         {

@@ -18,6 +18,7 @@ public class MainFormTests
             UiHelp.Click(f, "在线"); Assert.True(UiHelp.One<PaneOnline>(f).Visible);
             UiHelp.Click(f, "直播回放"); Assert.True(UiHelp.One<PaneLive>(f).Visible);
             UiHelp.Click(f, "模型配置"); Assert.True(UiHelp.One<PaneModelConfig>(f).Visible);
+            UiHelp.Click(f, "服务"); Assert.True(UiHelp.One<PaneServices>(f).Visible);
             Assert.False(UiHelp.One<PaneTt>(f).Visible);
             UiHelp.Click(f, "消息"); Assert.True(UiHelp.One<PaneMessage>(f).Visible);
         }
