@@ -10,8 +10,8 @@ using System.Web.Script.Serialization;
 using System.Collections.Generic;
 
 /// <summary>
-/// One process-wide instance keeps the tunnel client alive. All state changes go through _lock, so
-/// Start, Stop and the exit handler never see a half-set _proc.
+/// One process-wide instance keeps the tunnel client alive. Start and Stop change state under _lock,
+/// so neither sees a half-set _proc; the exit handler takes no lock (see OnExited).
 /// </summary>
 public class FrpcHost {
     public static readonly FrpcHost Instance = new FrpcHost();
@@ -135,7 +135,6 @@ public class FrpcHost {
     }
 
     public void Stop() {
-        Process old;
         lock (_lock) {
             // A reused external instance is only forgotten here, never stopped.
             if (_external) { _external = false; return; }
@@ -147,19 +146,19 @@ public class FrpcHost {
                     try { _proc.CloseMainWindow(); } catch { }
                     if (!_proc.WaitForExit(1500)) { try { _proc.Kill(); } catch { } }
                 }
+                _proc.Dispose();
             } catch { }
-            old = _proc;
             _proc = null;
         }
-        // Disposed outside _lock: Dispose waits for a running exit handler, which waits for _lock.
-        try { old.Dispose(); } catch { }
     }
 
     /// <summary>
-    /// Raised on a pool thread. Once Stop has cleared _proc, the code is not updated.
+    /// Raised on a pool thread, or on the thread in WaitForExit, while the process's own lock is
+    /// held. It takes no lock: Stop holds _lock while it waits for and disposes the process, and
+    /// both wait for this handler. Once Stop has cleared _proc, the code is not updated.
     /// </summary>
     private void OnExited(object sender, EventArgs e) {
-        try { lock (_lock) { if (_proc != null) ExitCode = _proc.HasExited ? _proc.ExitCode : 0; } } catch { }
+        try { Process p = _proc; if (p != null) ExitCode = p.HasExited ? p.ExitCode : 0; } catch { }
     }
 
     public void Shutdown() { Stop(); }
@@ -296,7 +295,6 @@ public class LlamaServerHost {
     }
 
     public void Stop() {
-        Process old;
         lock (_lock) {
             if (_external) { _external = false; return; }
             if (_proc == null) return;
@@ -305,16 +303,15 @@ public class LlamaServerHost {
                     try { _proc.CloseMainWindow(); } catch { }
                     if (!_proc.WaitForExit(1500)) { try { _proc.Kill(); } catch { } }
                 }
+                _proc.Dispose();
             } catch { }
-            old = _proc;
             _proc = null;
         }
-        // Disposed outside _lock: Dispose waits for a running exit handler, which waits for _lock.
-        try { old.Dispose(); } catch { }
     }
 
+    // As in FrpcHost, no lock here.
     private void OnExited(object sender, EventArgs e) {
-        try { lock (_lock) { if (_proc != null) ExitCode = _proc.HasExited ? _proc.ExitCode : 0; } } catch { }
+        try { Process p = _proc; if (p != null) ExitCode = p.HasExited ? p.ExitCode : 0; } catch { }
     }
 
     public void Shutdown() { Stop(); }
