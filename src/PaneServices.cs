@@ -49,17 +49,17 @@ public class PaneServices : UserControl
         Controls.Add(new Label { Text = name, ForeColor = Theme.Text, Font = Theme.FontText, Location = new Point(20, y + 8), Width = 150 });
         Label status = new Label { ForeColor = Theme.Sub, Font = Theme.FontText, Location = new Point(180, y + 8), Width = 460 };
         Controls.Add(status);
-        int x = 650;
-        foreach (KeyValuePair<string, Action> b in new[] { new KeyValuePair<string, Action>("启动", start), new KeyValuePair<string, Action>("停止", stop) })
-        {
-            Button btn = new Button { Text = b.Key, FlatStyle = FlatStyle.Flat, BackColor = b.Key == "启动" ? Theme.Blue : Theme.Card2,
-                ForeColor = Theme.White, Font = Theme.FontText, Bounds = new Rectangle(x, y, 76, 32) };
-            btn.FlatAppearance.BorderSize = 0;
-            btn.Click += delegate { status.Text = b.Key + "中…"; ThreadPool.QueueUserWorkItem(delegate { b.Value(); }); };
-            Controls.Add(btn);
-            x += 86;
-        }
+        AddButton("启动", Theme.Blue, new Rectangle(650, y, 76, 32), status, start);
+        AddButton("停止", Theme.Card2, new Rectangle(736, y, 76, 32), status, stop);
         return status;
+    }
+
+    void AddButton(string text, Color back, Rectangle bounds, Label status, Action act)
+    {
+        Button btn = new Button { Text = text, FlatStyle = FlatStyle.Flat, BackColor = back, ForeColor = Theme.White, Font = Theme.FontText, Bounds = bounds };
+        btn.FlatAppearance.BorderSize = 0;
+        btn.Click += delegate { status.Text = text + "中…"; ThreadPool.QueueUserWorkItem(delegate { act(); }); };
+        Controls.Add(btn);
     }
 
     void RefreshStatus()
