@@ -77,6 +77,8 @@ public class FrpcHost {
     public bool Start() {
         lock (_lock) {
             LastError = "";
+            // The tunnel client this host started still runs: it stays this host's own, for Stop to end.
+            if (_proc != null && !_proc.HasExited) return true;
             // If an frpc process already exists, it is reused instead of starting a second one,
             // and no config check is made.
             if (HasExternalFrpc()) { _external = true; return true; }
@@ -231,6 +233,8 @@ public class LlamaServerHost {
     public bool Start() {
         lock (_lock) {
             LastError = "";
+            // The server this host started still runs: it stays this host's own, for Stop to end.
+            if (_proc != null && !_proc.HasExited) return true;
             if (Probe()) { _external = true; return true; }
             _external = false;
             // Both the program and the model file must exist before a launch is tried. LastError
@@ -460,17 +464,17 @@ public class LmGateway {
         bool committed = false;
         foreach (LmProvider p in order) {
             try {
-                p.Busy++;
+                Interlocked.Increment(ref p.Busy);
                 bool ok = Forward(ctx, p, body, ref committed);
-                p.Busy--;
+                Interlocked.Decrement(ref p.Busy);
                 if (ok) { p.LastOk = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); return; }
                 // Forward returns false only after the client response has begun. That status is
                 // relayed as is and not retried elsewhere.
                 if (committed) return;
                 lastErr = "upstream returned non-success";
             } catch (Exception ex) {
-                p.Busy--;
-                p.Healthy = false;
+                Interlocked.Decrement(ref p.Busy);
+                lock (_lock) p.Healthy = false;
                 lastErr = ex.Message;
                 // Headers or body may already be partly sent here. Respond502 swallows its own
                 // failures.
@@ -504,8 +508,9 @@ public class LmGateway {
         HttpWebResponse resp;
         try { resp = (HttpWebResponse)up.GetResponse(); }
         catch (WebException webEx) {
-            if (webEx.Response is HttpWebResponse) ((HttpWebResponse)webEx.Response).Dispose();
-            throw new Exception("connect upstream failed: " + webEx.Message);
+            // An error status still carries the upstream's answer, which is read below like any other.
+            if (webEx.Response is HttpWebResponse) resp = (HttpWebResponse)webEx.Response;
+            else throw new Exception("connect upstream failed: " + webEx.Message);
         }
         using (resp) {
             int code = (int)resp.StatusCode;

@@ -41,6 +41,10 @@ public class ServicesTests
             UiHelp.All<Button>(page).Where(b => b.Text == "启动").Last().PerformClick();
             UiHelp.Pump(() => UiHelp.All<Label>(page).Any(l => l.Text == "本机  127.0.0.1:1234  健康  在途 0  模型：stand-in-4b.gguf"));
             Assert.Contains("\"content\":\"你好\"", Chat("你好"));
+            // The provider's own refusal (404 here) is relayed as it is, and the provider stays healthy.
+            WebException refused = Assert.Throws<WebException>(() => new WebClient().DownloadString("http://127.0.0.1:" + LmGateway.Instance.Port + "/v1/nope"));
+            Assert.Equal(404, (int)((HttpWebResponse)refused.Response).StatusCode);
+            Assert.True(LmGateway.Instance.Snapshot()[0].Healthy);
             provider.Kill();
             provider.WaitForExit();
             WebException ex = Assert.Throws<WebException>(() => Chat("还在吗"));
@@ -64,6 +68,7 @@ public class ServicesTests
         h.ModelPath = Model;
         Assert.True(h.Start());
         UiHelp.Pump(() => h.Probe());
+        Assert.True(h.Start());   // its own server still runs: kept as its own, so Stop ends it
         Assert.Equal("运行中 · PID " + h.Pid, h.StatusText);
         h.Stop();
         Assert.Equal("未启动", h.StatusText);
@@ -120,6 +125,7 @@ public class ServicesTests
             c.GetStream().Write(new byte[] { 42 }, 0, 1);
             Assert.Equal(42, local.AcceptTcpClient().GetStream().ReadByte());
             UiHelp.Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("127.0.0.1:18080 -> 127.0.0.1:8080"));
+            Assert.True(h.Start());   // its own tunnel still runs: kept as its own, so Stop ends it
             h.Stop();
             Assert.Equal("未启动", h.StatusText);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 18080));
