@@ -51,6 +51,8 @@ public class PaneLive : UserControl
         list.DoubleClick += delegate { OnPlay(); };
         list.SelectedIndexChanged += delegate { SyncDeleteState(); };
         Controls.Add(list);
+        // In front, the Fill list is docked last, below the strip (docking runs from the last added).
+        list.BringToFront();
 
         lblState = new Label();
         lblState.ForeColor = Theme.Sub;
@@ -289,11 +291,14 @@ public class PaneLive : UserControl
     private void Ui(Action a)
     {
         if (IsDisposed) return;
-        // BeginInvoke can throw if the handle is being destroyed. The action is then dropped.
-        if (IsHandleCreated) { try { BeginInvoke(a); } catch { } return; }
         // Worker threads enqueue here while FlushPending dequeues on the UI thread, so both lock
-        // the same queue.
-        lock (pending) pending.Enqueue(a);
+        // the same queue; the handle check holds it too, so nothing is queued after the flush.
+        lock (pending)
+        {
+            // BeginInvoke can throw if the handle is being destroyed. The action is then dropped.
+            if (IsHandleCreated) { try { BeginInvoke(a); } catch { } return; }
+            pending.Enqueue(a);
+        }
     }
     private void FlushPending()
     {

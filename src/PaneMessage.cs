@@ -245,7 +245,7 @@ public class PaneMessage : UserControl
     {
         bool show = channel == "p2p";
         btnBlock.Visible = show;
-        if (!show) return;
+        if (!show) { lblSub.ForeColor = Theme.Sub; return; }
         btnBlock.Enabled = true;
         btnBlock.Text = blockedByMe ? "解除拉黑" : "拉黑";
         if (blockedByMe) { btnBlock.BackColor = Theme.Danger; btnBlock.ForeColor = Theme.White; }
@@ -282,7 +282,9 @@ public class PaneMessage : UserControl
                 object[] arr = Common.GetArr(r, "list");
                 Ui(delegate
                 {
-                    // History replaces the current list instead of appending to it.
+                    // History replaces the current list instead of appending to it, unless the user
+                    // has left the group chat meanwhile.
+                    if (channel != "group") return;
                     messages.Clear();
                     foreach (object o in arr) AddMsg(ToMsg(o));
                     RenderAll();
@@ -305,6 +307,8 @@ public class PaneMessage : UserControl
                 object[] arr = Common.GetArr(r, "list");
                 Ui(delegate
                 {
+                    // Dropped when another conversation is shown by now, as in RefreshBlockStatus.
+                    if (channel != "p2p" || peerName != name) return;
                     messages.Clear();
                     foreach (object o in arr) AddMsg(ToMsg(o));
                     RenderAll();
@@ -380,7 +384,11 @@ public class PaneMessage : UserControl
     void RenderAll()
     {
         scrollPanel.SuspendLayout();
+        Control[] old = new Control[scrollPanel.Controls.Count];
+        scrollPanel.Controls.CopyTo(old, 0);
         scrollPanel.Controls.Clear();
+        // Clear only detaches the old rows: they are disposed here, with the fonts made for their labels.
+        foreach (Control row in old) { foreach (Control l in row.Controls) l.Font.Dispose(); row.Dispose(); }
         // Rows are placed at absolute y offsets, so the scroll position is reset first to measure
         // them from the top of the content; the catch ignores any failure to set it.
         try { scrollPanel.VerticalScroll.Value = 0; } catch { }
@@ -479,7 +487,9 @@ public class PaneMessage : UserControl
         // The placeholder is stored in Text itself, so it has to be rejected like empty input.
         if (text == "" || text == Hint) return;
         txtInput.Text = "";
-        SyncHint();
+        // The placeholder comes back only once the box has lost focus: sent with Enter, the user may
+        // type on.
+        if (!txtInput.Focused) SyncHint();
 
         // The request body is built on the UI thread, so it targets the conversation that was
         // active when the user pressed send.
@@ -529,6 +539,8 @@ public class PaneMessage : UserControl
     public void SendImage(string dataUrl)
     {
         if (string.IsNullOrEmpty(dataUrl)) return;
+        // The conversation is taken now, on the UI thread: the user may switch while it uploads.
+        string ch = channel, room = roomId, peer = peerName;
         ThreadPool.QueueUserWorkItem(delegate
         {
             try
@@ -547,9 +559,9 @@ public class PaneMessage : UserControl
                 body["msgType"] = "image";
                 body["text"] = "";
                 string path;
-                if (channel == "group") { body["kind"] = "group"; path = "/send"; }
-                else if (channel == "room") { body["roomId"] = roomId; path = "/room/send"; }
-                else { body["kind"] = "p2p"; body["to"] = peerName; path = "/send"; }
+                if (ch == "group") { body["kind"] = "group"; path = "/send"; }
+                else if (ch == "room") { body["roomId"] = room; path = "/room/send"; }
+                else { body["kind"] = "p2p"; body["to"] = peer; path = "/send"; }
                 Common.StudentPost(path, body, 15000);
             }
             catch (Exception ex) { Ui(delegate { lblState.Text = "图片发送失败：" + ex.Message; }); }
@@ -596,8 +608,9 @@ public class PaneMessage : UserControl
     {
         // Worker-thread callbacks must run on the UI thread. Before the window handle exists,
         // BeginInvoke cannot be used, so actions are queued and later replayed by FlushPending.
-        if (IsHandleCreated) BeginInvoke(a);
-        else lock (pending) pending.Enqueue(a);
+        // The check and the enqueue hold the lock that FlushPending takes, so nothing is queued after
+        // the flush.
+        lock (pending) if (IsHandleCreated) BeginInvoke(a); else pending.Enqueue(a);
     }
 
     void FlushPending()

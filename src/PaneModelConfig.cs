@@ -126,7 +126,11 @@ public class PaneModelConfig : UserControl {
     /// providers listed now.
     /// </summary>
     void ReloadProviders(object[] providers, Dictionary<string, object> pri) {
+        Control[] old = new Control[providerPanel.Controls.Count];
+        providerPanel.Controls.CopyTo(old, 0);
         providerPanel.Controls.Clear();
+        // Clear only detaches the old rows; their fonts are the theme's and stay.
+        foreach (Control c in old) c.Dispose();
         _pri.Clear();
         int y = 10;
         const int rowH = 34;
@@ -200,8 +204,9 @@ public class PaneModelConfig : UserControl {
     /// This is safe to call from any thread. Before the handle exists, the action waits in pending.
     /// </summary>
     void Ui(Action a) {
-        if (IsHandleCreated) BeginInvoke(a);
-        else lock (pending) pending.Enqueue(a);
+        // The check and the enqueue hold the lock that FlushPending takes, so nothing is queued after
+        // the flush.
+        lock (pending) if (IsHandleCreated) BeginInvoke(a); else pending.Enqueue(a);
     }
     void FlushPending() {
         lock (pending) {

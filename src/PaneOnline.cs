@@ -33,6 +33,9 @@ public class PaneOnline : UserControl {
         list.Columns.Add("在线端", 130);
         list.Columns.Add("系统", 90);
         Controls.Add(list);
+        // Docking runs from the last control added back to the first: in front, the Fill list is
+        // docked last and takes only what the strip and the state line leave.
+        list.BringToFront();
 
         lblState = new Label {
             ForeColor = Color.FromArgb(180,180,180),

@@ -21,6 +21,7 @@ public class PaneTt : UserControl
     Button btnUpload, btnShot, btnClear, btnAdd;
     System.Windows.Forms.Timer shotTimer;
     List<Dictionary<string, object>> courses = new List<Dictionary<string, object>>();
+    ContextMenuStrip courseMenu;   // the last card menu shown; disposed when the next one is made
     // 请求可能在窗口句柄创建前到达；缓冲后由 HandleCreated 冲刷
     readonly Queue<Action> pending = new Queue<Action>();
 
@@ -128,7 +129,12 @@ public class PaneTt : UserControl
 
     void Render()
     {
+        Control[] old = new Control[scrollPanel.Controls.Count];
+        scrollPanel.Controls.CopyTo(old, 0);
         scrollPanel.Controls.Clear();
+        // Clear only detaches the old cards: they are disposed here, with the title font each one
+        // made (the second line's font is the theme's).
+        foreach (Control card in old) { card.Controls[0].Font.Dispose(); card.Dispose(); }
         int y = 12;
         // Card width is fixed from the panel's width at render time.
         int width = scrollPanel.ClientSize.Width;
@@ -217,7 +223,8 @@ public class PaneTt : UserControl
     void ShowCourseMenu(Dictionary<string, object> c)
     {
         bool muted = IsMuted(c);
-        ContextMenuStrip cm = new ContextMenuStrip();
+        if (courseMenu != null) courseMenu.Dispose();
+        ContextMenuStrip cm = courseMenu = new ContextMenuStrip();
         cm.BackColor = Theme.Card2;
         ToolStripMenuItem itEdit = new ToolStripMenuItem("编辑");
         ToolStripMenuItem itMute = new ToolStripMenuItem(muted ? "取消静音" : "静音");
@@ -544,8 +551,9 @@ public class PaneTt : UserControl
     // UI 回调转发。句柄未建时先排队
     void Ui(Action a)
     {
-        if (IsHandleCreated) BeginInvoke(a);
-        else lock (pending) pending.Enqueue(a);
+        // The check and the enqueue hold the lock that FlushPending takes, so nothing is queued after
+        // the flush.
+        lock (pending) if (IsHandleCreated) BeginInvoke(a); else pending.Enqueue(a);
     }
 
     void FlushPending()

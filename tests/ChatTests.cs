@@ -32,7 +32,11 @@ public class ChatTests
             Li("/send", "{\"kind\":\"p2p\",\"to\":\"张三\",\"text\":\"私聊\"}");
             using (MainForm f = StandIn.Client())
             {
-                Type(f, "大家好");
+                // Sent with Enter, the box stays empty for the next message: no placeholder in it.
+                Input(f).Focus();
+                Input(f).Text = "大家好";
+                UiHelp.Call(Input(f), "OnKeyDown", new KeyEventArgs(Keys.Return));
+                Assert.Equal("", Input(f).Text);
                 UiHelp.Pump(() => Shown(f).Contains("大家好"));
                 Li("/send", "{\"kind\":\"group\",\"text\":\"李四来了\"}");
                 UiHelp.Pump(() => Shown(f).Contains("李四 · 软件工程|李四来了"));
@@ -54,12 +58,22 @@ public class ChatTests
             Li("/send", "{\"kind\":\"p2p\",\"to\":\"张三\",\"text\":\"在吗\"}");
             using (MainForm f = StandIn.Client())
             {
+                // Left for the room before 李四's history is in: it does not land in the room.
+                Open(f, "李四");
+                Open(f, "# 计科学习群");
+                UiHelp.Pump(() => Li("/history?kind=p2p&peer=" + Uri.EscapeDataString("张三")).Contains("\"read\":true"));
+                DateTime settle = DateTime.Now.AddMilliseconds(500);
+                UiHelp.Pump(() => DateTime.Now > settle);
+                Assert.DoesNotContain("在吗", Shown(f));
+
                 Open(f, "李四");
                 UiHelp.Pump(() => Shown(f).Contains("在吗"));
                 Type(f, "在的");
                 UiHelp.Pump(() => Shown(f).Contains("在的") && Shown(f).Contains("未读"));
+                Control row = Chat(f).Controls[0].Controls[0];
                 Li("/history?kind=p2p&peer=" + Uri.EscapeDataString("张三"));
                 UiHelp.Pump(() => Shown(f).Contains("已读") && !Shown(f).Contains("未读"));
+                Assert.True(row.IsDisposed);   // a re-render frees the rows it replaces
             }
         }
     }
@@ -97,6 +111,12 @@ public class ChatTests
         using (new StandIn())
         using (MainForm f = StandIn.Client())
         {
+            // An image goes to the chat it was sent from, though the user switches during its upload.
+            Open(f, "群聊");
+            Chat(f).SendImage(Common.FileToDataUrl(png, 1280, 85));
+            Open(f, "# 计科学习群");
+            UiHelp.Pump(() => Li("/history?kind=group").Contains("\"msgType\":\"image\""));
+
             using (UiHelp.Answer(UiHelp.PickFile(png))) { UiHelp.Click(Chat(f), "🖼"); UiHelp.Pump(() => Shown(f).Contains("[图片]")); }
             using (UiHelp.Answer(UiHelp.PickFile(wav))) { UiHelp.Click(Chat(f), "🎤"); UiHelp.Pump(() => Shown(f).Contains("🎤 3″")); }
         }

@@ -20,6 +20,7 @@ public class PagesTests
             {
                 UiHelp.Click(f, "在线");
                 ListView lv = UiHelp.One<ListView>(UiHelp.One<PaneOnline>(f));
+                Assert.Equal(UiHelp.One<ToolStrip>(UiHelp.One<PaneOnline>(f)).Bottom, lv.Top);   // the strip hides no row
                 Assert.Equal(new[] { "李四", "软件工程", "女", "android", "Android 14" }, Row(lv.Items.Cast<ListViewItem>().Single(i => i.Text == "李四")));
                 Assert.Equal("pc", lv.Items.Cast<ListViewItem>().Single(i => i.Text == "张三").SubItems[3].Text);
                 Assert.DoesNotContain(lv.Items.Cast<ListViewItem>(), i => i.Text == "王五");
@@ -36,6 +37,7 @@ public class PagesTests
             {
                 ListView lv = UiHelp.One<ListView>(f);
                 UiHelp.Pump(() => lv.Items.Count == 2);
+                Assert.Equal(UiHelp.One<ToolStrip>(f).Bottom, lv.Top);
                 string time = DateTimeOffset.FromUnixTimeMilliseconds(1796155200000).LocalDateTime.ToString("yyyy-MM-dd HH:mm:ss");
                 Assert.Equal(new[] { "算法课答疑直播", "张三", "62:05", "2.2 KB", time }, Row(lv.Items[0]));
                 Assert.Equal("01:30", lv.Items[1].SubItems[2].Text);
