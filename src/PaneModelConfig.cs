@@ -37,7 +37,7 @@ public class PaneModelConfig : UserControl {
         // LoadConfig starts in the constructor, so its result can arrive before the handle does.
         // Queued callbacks run here in the order they arrived.
         HandleCreated += delegate { FlushPending(); };
-        var strip = new ToolStrip { BackColor = Color.FromArgb(38, 38, 44) };
+        var strip = new ToolStrip { BackColor = Theme.Card };
         var b0 = new ToolStripButton("刷新"); b0.Click += delegate { LoadConfig(); };
         var b1 = new ToolStripButton("保存配置"); b1.Click += OnSave;
         lblState = new ToolStripLabel("") { ForeColor = Theme.Sub };

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.Windows.Forms;
 
 /// <summary>
@@ -12,10 +11,10 @@ public class PaneOnline : UserControl {
 
     public PaneOnline() {
         Dock      = DockStyle.Fill;
-        BackColor = Color.FromArgb(28, 28, 32);
+        BackColor = Theme.Bg;
 
         // 顶部工具条（刷新）
-        var strip = new ToolStrip { BackColor = Color.FromArgb(38, 38, 44) };
+        var strip = new ToolStrip { BackColor = Theme.Card };
         var refreshBtn = new ToolStripButton("刷新");
         refreshBtn.Click += delegate { LoadOnline(); };
         strip.Items.Add(refreshBtn);
@@ -38,7 +37,7 @@ public class PaneOnline : UserControl {
         list.BringToFront();
 
         lblState = new Label {
-            ForeColor = Color.FromArgb(180,180,180),
+            ForeColor = Theme.Sub,
             Dock      = DockStyle.Bottom,
             Height    = 22,
         };

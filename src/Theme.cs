@@ -1,6 +1,6 @@
 using System.Drawing;
 
-// 深色主题：配色取自 PaneOnline 的字面量（Bg / Card / Sub），字体与各面板一致用微软雅黑。
+// 深色主题：各面板共用的配色，字体与各面板一致用微软雅黑。
 public static class Theme
 {
     public static readonly Color Bg = Color.FromArgb(28, 28, 32);
