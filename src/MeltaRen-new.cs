@@ -503,7 +503,7 @@ public class LmGateway {
         up.ContentType = "application/json; charset=utf-8";
         if (body != null && body.Length > 0) {
             up.ContentLength = body.Length;
-            using (System.IO.Stream ups = up.GetRequestStream()) ups.Write(body, 0, body.Length);
+            using (Stream ups = up.GetRequestStream()) ups.Write(body, 0, body.Length);
         }
         HttpWebResponse resp;
         try { resp = (HttpWebResponse)up.GetResponse(); }
@@ -525,8 +525,8 @@ public class LmGateway {
                 if (Array.IndexOf(HopHeaders, h) >= 0) continue;
                 try { ctx.Response.Headers[h] = resp.Headers[h]; } catch { }
             }
-            using (System.IO.Stream us = resp.GetResponseStream()) {
-                using (System.IO.Stream ds = ctx.Response.OutputStream) CopyStream(us, ds);
+            using (Stream us = resp.GetResponseStream()) {
+                using (Stream ds = ctx.Response.OutputStream) CopyStream(us, ds);
             }
             ctx.Response.Close();
             return code >= 200 && code < 300;
@@ -535,13 +535,13 @@ public class LmGateway {
 
     private static byte[] ReadBody(HttpListenerRequest request) {
         if (!request.HasEntityBody) return new byte[0];
-        using (System.IO.Stream s = request.InputStream) using (System.IO.MemoryStream ms = new System.IO.MemoryStream()) {
+        using (Stream s = request.InputStream) using (MemoryStream ms = new MemoryStream()) {
             s.CopyTo(ms);
             return ms.ToArray();
         }
     }
 
-    private static void CopyStream(System.IO.Stream from, System.IO.Stream to) {
+    private static void CopyStream(Stream from, Stream to) {
         byte[] buf = new byte[81920];
         int n;
         while ((n = from.Read(buf, 0, buf.Length)) > 0) to.Write(buf, 0, n);
@@ -581,7 +581,7 @@ public class LmGateway {
                     // and only Healthy goes false.
                     if (ok) {
                         string body;
-                        using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream(), Encoding.UTF8)) body = sr.ReadToEnd();
+                        using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) body = sr.ReadToEnd();
                         List<string> mds = ExtractModels(body);
                         lock (_lock) {
                             LmProvider now = _providers.Find(delegate(LmProvider x) { return x.Id == p.Id; });

@@ -61,7 +61,7 @@ public class PaneModelConfig : UserControl {
             string key = FEATURES[i][0];
             tbl.Controls.Add(new Label { Text = FEATURES[i][1],
                                          ForeColor = Theme.Text, Font = Theme.FontText,
-                                         Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft },
+                                         Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft },
                              0, i + 1);
             var tbP = MakeBox();
             var tbF = MakeBox();

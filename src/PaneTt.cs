@@ -368,7 +368,7 @@ public class PaneTt : UserControl
         public string Place { get { return txtPlace.Text; } }
         public string Teacher { get { return txtTeacher.Text; } }
 
-        System.Windows.Forms.ComboBox cmbDay;
+        ComboBox cmbDay;
         TextBox txtPeriod, txtStart, txtEnd, txtTitle, txtPlace, txtTeacher;
 
         public CourseDialog(Dictionary<string, object> existing)
@@ -380,7 +380,7 @@ public class PaneTt : UserControl
             StartPosition = FormStartPosition.CenterParent;
             BackColor = Theme.Bg;
             int y = 16;
-            cmbDay = new System.Windows.Forms.ComboBox
+            cmbDay = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
                 Location = new Point(20, y), Width = 320,
