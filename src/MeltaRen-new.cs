@@ -242,10 +242,9 @@ public class LlamaServerHost {
             if (string.IsNullOrEmpty(ExePath) || !File.Exists(ExePath)) { LastError = "llama-server 程序不存在：" + ExePath; return false; }
             if (string.IsNullOrEmpty(ModelPath) || !File.Exists(ModelPath)) { LastError = "模型文件不存在：" + ModelPath; return false; }
             try {
-                string args = BuildArguments();
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = ExePath;
-                psi.Arguments = args;
+                psi.Arguments = BuildArguments();
                 psi.WorkingDirectory = Path.GetDirectoryName(ExePath);
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;

@@ -153,14 +153,13 @@ public class PaneLive : UserControl
         if (File.Exists(dst) && new FileInfo(dst).Length > 0) { OpenLocal(dst); return; }
 
         lblState.Text = "正在下载视频…";
-        string capturedFile = file, capturedPath = dst;
         ThreadPool.QueueUserWorkItem(delegate(object _)
         {
             try
             {
-                byte[] bytes = DownloadLive(capturedFile);
-                File.WriteAllBytes(capturedPath, bytes);
-                Ui(delegate { lblState.Text = "下载完成，正在打开…"; OpenLocal(capturedPath); });
+                byte[] bytes = DownloadLive(file);
+                File.WriteAllBytes(dst, bytes);
+                Ui(delegate { lblState.Text = "下载完成，正在打开…"; OpenLocal(dst); });
             }
             catch (Exception ex)
             {

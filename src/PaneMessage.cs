@@ -452,7 +452,7 @@ public class PaneMessage : UserControl
         {
             // This assumes the last child of scrollPanel is the most recently added row, so the
             // new row starts at its bottom edge.
-            Panel last = (Panel)scrollPanel.Controls[scrollPanel.Controls.Count - 1];
+            Control last = scrollPanel.Controls[scrollPanel.Controls.Count - 1];
             y = last.Bottom;
         }
         AddBubbleAt(v, y, scrollPanel.ClientSize.Width);
@@ -461,7 +461,7 @@ public class PaneMessage : UserControl
     void ScrollToEnd()
     {
         if (scrollPanel.Controls.Count == 0) return;
-        Panel last = (Panel)scrollPanel.Controls[scrollPanel.Controls.Count - 1];
+        Control last = scrollPanel.Controls[scrollPanel.Controls.Count - 1];
         if (last.Bottom > scrollPanel.ClientSize.Height)
             scrollPanel.ScrollControlIntoView(last);
     }
@@ -473,10 +473,7 @@ public class PaneMessage : UserControl
         // non-numeric value gives "".
         if (long.TryParse(ts, out ms))
         {
-            DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            dt = dt.AddMilliseconds(ms);
-            DateTime local = dt.ToLocalTime();
-            return local.ToString("HH:mm");
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(ms).ToLocalTime().ToString("HH:mm");
         }
         return "";
     }
@@ -585,13 +582,12 @@ public class PaneMessage : UserControl
     {
         // This returns early if a Resize fires before the controls are created.
         if (txtInput == null) return;
-        int bp = 10;
-        int x = bp;
+        int x = 10;
         btnImg.Location = new Point(x, 6);
         x += btnImg.Width + 8;
         btnMic.Location = new Point(x, 6);
         x += btnMic.Width + 8;
-        int sendW = 76;
+        int sendW = btnSend.Width;
         // With bottom width 600, x is 114 and the input width is 600-114-76-20 = 390. It never
         // drops below 60.
         int inputW = Math.Max(60, bottom.Width - x - sendW - 10 - 10);
