@@ -581,10 +581,10 @@ public class LmGateway {
                     if (ok) {
                         string body;
                         using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) body = sr.ReadToEnd();
-                        List<string> mds = ExtractModels(body);
+                        List<string> models = ExtractModels(body);
                         lock (_lock) {
                             LmProvider now = _providers.Find(delegate(LmProvider x) { return x.Id == p.Id; });
-                            if (now != null) { now.Models = mds; now.LastOk = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
+                            if (now != null) { now.Models = models; now.LastOk = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(); }
                         }
                     }
                 }

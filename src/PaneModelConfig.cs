@@ -38,11 +38,11 @@ public class PaneModelConfig : UserControl {
         // Queued callbacks run here in the order they arrived.
         HandleCreated += delegate { FlushPending(); };
         var strip = new ToolStrip { BackColor = Theme.Card };
-        var b0 = new ToolStripButton("刷新"); b0.Click += delegate { LoadConfig(); };
-        var b1 = new ToolStripButton("保存配置"); b1.Click += OnSave;
+        var btnReload = new ToolStripButton("刷新"); btnReload.Click += delegate { LoadConfig(); };
+        var btnSave = new ToolStripButton("保存配置"); btnSave.Click += OnSave;
         lblState = new ToolStripLabel("") { ForeColor = Theme.Sub };
         strip.Items.AddRange(new ToolStripItem[] {
-            b0, new ToolStripSeparator(), b1, new ToolStripSeparator(), lblState });
+            btnReload, new ToolStripSeparator(), btnSave, new ToolStripSeparator(), lblState });
 
         // 功能映射表格
         var gbMap = new GroupBox { Text = "功能模型映射（主模型 / 回退模型，留空则不回退）", Dock = DockStyle.Top,
